@@ -96,9 +96,8 @@ namespace ZenlaLor.Visor.App
         public static string ActionName(string name)
         {
             if (name == null) return null;
-            // Only the first seven characters come off, so the dot of the prefix stays on the name
-            // that is then checked.
-            if (name.StartsWith("ZenlaLor.", StringComparison.Ordinal)) name = name.Substring(7);
+            // The whole prefix comes off, so "ZenlaLor.Visor.Edit" is bound as "Visor.Edit".
+            if (name.StartsWith("ZenlaLor.", StringComparison.Ordinal)) name = name.Substring("ZenlaLor.".Length);
             return CoreHost.IsSafeName(name) ? name : null;
         }
     }
