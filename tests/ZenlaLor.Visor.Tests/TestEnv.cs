@@ -26,6 +26,10 @@ namespace ZenlaLor.Visor.Tests
         {
             Directory.CreateDirectory(DataDir);
             Environment.SetEnvironmentVariable("ZENLALOR_DATALOGGER_DATA_DIR", DataDir);
+            AppDomain.CurrentDomain.ProcessExit += delegate
+            {
+                try { Directory.Delete(DataDir, true); } catch (Exception) { }
+            };
         }
 
         protected TestEnv() { Prepare(); }

@@ -27,8 +27,7 @@ namespace ZenlaLor.Datalogger.Shared
                 FilesSig = MiniJson.Str(o, "files_sig"),
             };
             // A value outside int's range can't be a protocol number this loader speaks.
-            var min = MiniJson.Long(o, "min_loader", 0);
-            m.MinLoader = min > int.MaxValue ? int.MaxValue : min < int.MinValue ? int.MinValue : (int)min;
+            m.MinLoader = (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, MiniJson.Long(o, "min_loader", 0)));
             object files;
             if (o.TryGetValue("files", out files) && files is Dictionary<string, object>)
                 foreach (var e in (Dictionary<string, object>)files)
