@@ -49,7 +49,7 @@ namespace ZenlaLor.Visor.Tests
             Assert.Equal("Den tast kan ikke bruges.", BindingsFile.Refusal(bindings, "ZenlaLor.Visor.Edit", "F2", out key));
             Assert.Equal("Den tast kan ikke bruges.", BindingsFile.Refusal(bindings, "Visor.Edit", "mousex1", out key));
             var full = new Dictionary<string, string>();
-            for (var i = 0; i < BindingsFile.MaxBindings; i++) full["Visor.A" + i] = "Ctrl+F" + (i % 24 + 1) + (i >= 24 ? "" : "");
+            for (var i = 0; i < BindingsFile.MaxBindings; i++) full["Visor.A" + i] = "F1";
             Assert.Equal("Der er for mange taster.", BindingsFile.Refusal(full, "Visor.New", "Ctrl+Alt+Z", out key));
             Assert.Null(BindingsFile.Refusal(full, "Visor.A0", "Ctrl+Alt+Z", out key));
         }

@@ -18,18 +18,16 @@ namespace ZenlaLor.Visor.Tests
     // Every test class derives from this, so the data folder is set before CoreHost is touched.
     public abstract class TestEnv
     {
-        public static readonly string DataDir = Path.Combine(Path.GetTempPath(), "visor-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly string DataDir = Path.Combine(Path.GetTempPath(), "visor-tests");
 
         // The runtime may set up CoreHost's statics as soon as a method that names it is compiled,
         // so only Prepare, called after this, names it.
         static TestEnv()
         {
+            // One folder, emptied by each run.
+            if (Directory.Exists(DataDir)) Directory.Delete(DataDir, true);
             Directory.CreateDirectory(DataDir);
             Environment.SetEnvironmentVariable("ZENLALOR_DATALOGGER_DATA_DIR", DataDir);
-            AppDomain.CurrentDomain.ProcessExit += delegate
-            {
-                try { Directory.Delete(DataDir, true); } catch (Exception) { }
-            };
         }
 
         protected TestEnv() { Prepare(); }
