@@ -45,20 +45,18 @@ namespace ZenlaLor.Visor.Tests
         public static string Manifest(RSA key, string version, string url, string sha256, int minLoader,
                                       string launcherUrl, Dictionary<string, string> files)
         {
-            var m = new UpdateManifest { Version = version, Url = url, Sha256 = sha256, MinLoader = minLoader, LauncherUrl = launcherUrl };
-            foreach (var f in files) m.Files[f.Key] = f.Value;
-            var o = new Dictionary<string, object>();
-            o["version"] = version; o["url"] = url; o["sha256"] = sha256; o["min_loader"] = (long)minLoader;
-            o["launcher_url"] = launcherUrl;
             var fo = new Dictionary<string, object>();
             foreach (var f in files) fo[f.Key] = f.Value;
-            o["files"] = fo;
+            var o = new Dictionary<string, object> { { "version", version }, { "url", url }, { "sha256", sha256 },
+                { "min_loader", (long)minLoader }, { "launcher_url", launcherUrl }, { "files", fo } };
+            // Signed as the program reads it back.
+            var m = UpdateManifest.FromJson(MiniJson.Serialize(o));
             o["sig"] = Sign(key, ManifestSignature.SignedText(m));
             o["files_sig"] = Sign(key, ManifestSignature.SignedFilesText(m));
             return MiniJson.Serialize(o);
         }
 
-        public static string Sign(RSA key, string text)
+        static string Sign(RSA key, string text)
         {
             return Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(text), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
         }
@@ -68,7 +66,7 @@ namespace ZenlaLor.Visor.Tests
     public sealed class TestServer : IDisposable
     {
         readonly HttpListener _listener = new HttpListener();
-        public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
+        readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
         public readonly string Root;
 
         public TestServer()
