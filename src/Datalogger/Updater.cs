@@ -91,7 +91,7 @@ namespace ZenlaLor.Datalogger
         public void Stop()
         {
             // Clearing _thread lets Start create a fresh thread; Set wakes the old one so it sees
-            // _stop and leaves its loop.
+            // _stop, or a newer _thread, and leaves its loop.
             lock (_lock) { _stop = true; _thread = null; }
             _wake.Set();
         }
@@ -103,7 +103,7 @@ namespace ZenlaLor.Datalogger
         {
             // CheckNow during the first 60 seconds ends this wait early.
             _wake.WaitOne(TimeSpan.FromSeconds(60)); // lad programmet og overlayet komme i gang først
-            while (!_stop)
+            while (!_stop && Volatile.Read(ref _thread) == Thread.CurrentThread)
             {
                 try { CheckOnce(); }
                 catch (Exception e)
@@ -146,7 +146,7 @@ namespace ZenlaLor.Datalogger
                 !Uri.TryCreate(url, UriKind.Absolute, out u)) return "ugyldig adresse";
             if (!SameHub(man.Host, u.Host)) return "filen ligger ikke på " + man.Host;
             // Plain http is accepted only for loopback hosts; every other address must use https.
-            if (u.Scheme != "https" && !(u.Scheme == "http" && IsLoopback(u.Host)))
+            if (u.Scheme != "https" && !(u.Scheme == "http" && IsLoopback(u.DnsSafeHost)))
                 return "kun https";
             return null;
         }
@@ -322,7 +322,8 @@ namespace ZenlaLor.Datalogger
                     // else is deleted.
                     if (name == st.Current || name == st.Previous || name == st.Staged || name == embedded
                         || st.Bad.Contains(name)) continue;
-                    Directory.Delete(dir, true);
+                    try { Directory.Delete(dir, true); }
+                    catch (Exception) { }
                 }
             }
             catch (Exception) { }

@@ -123,7 +123,7 @@ namespace ZenlaLor.Visor.App {
                 LoaderLog.Warn("Kernens tilstand kunne ikke læses: " + e.Message);
             }
             // The update checks are only started when no shutdown is under way, since StopCore
-            // stops Updater only after this thread is joined.
+            // stops them only after this thread is joined.
             if (!_exiting) {
                 try { Updater.Instance.Start(); }
                 catch (Exception e) { LoaderLog.Error("Opdateringstjek kunne ikke startes: " + e); }
@@ -386,6 +386,9 @@ namespace ZenlaLor.Visor.App {
             if (starter != null) starter.Join(StopCapMs);
             try { Updater.Instance.Stop(); }
             catch (Exception e) { LoaderLog.Warn("Opdateringstjekket kunne ikke stoppes: " + e.Message); }
+            // Stopped again here, since the starter may have started it after StopUi stopped it.
+            try { AppUpdater.Instance.Stop(); }
+            catch (Exception e) { LoaderLog.Warn("Programmets opdatering kunne ikke stoppes: " + e.Message); }
 
             // Under låsen markeres stoppet, så en genstart af overlayet fra menuen ikke
             // tænder det igen.
