@@ -146,7 +146,7 @@ namespace ZenlaLor.Datalogger
                 !Uri.TryCreate(url, UriKind.Absolute, out u)) return "ugyldig adresse";
             if (!SameHub(man.Host, u.Host)) return "filen ligger ikke på " + man.Host;
             // Plain http is accepted only for loopback hosts; every other address must use https.
-            if (u.Scheme != "https" && !(u.Scheme == "http" && IsLoopback(u.DnsSafeHost)))
+            if (u.Scheme != "https" && !(u.Scheme == "http" && IsLoopback(u.Host)))
                 return "kun https";
             return null;
         }

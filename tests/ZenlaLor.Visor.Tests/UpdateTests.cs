@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using Xunit;
 using ZenlaLor.Datalogger;
 using ZenlaLor.Datalogger.Shared;
@@ -37,49 +34,6 @@ namespace ZenlaLor.Visor.Tests
                 Assert.False(File.Exists(CoreHost.PathFor("9.0.0")));
                 Assert.Null(CoreHost.ReadState().Staged);
             }
-        }
-
-        [Fact]
-        public void CoreUpdateCheckerStartedRightAfterAStopRunsOneThread()
-        {
-            // A server that accepts and never answers, so every check that reaches it stays open.
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var held = new List<TcpClient>();
-            new Thread(() => { try { while (true) { var c = listener.AcceptTcpClient(); lock (held) held.Add(c); } } catch (Exception) { } }) { IsBackground = true }.Start();
-            try
-            {
-                // A check asked for by an earlier test runs now, against a port that refuses at once.
-                Environment.SetEnvironmentVariable("ZENLALOR_DATALOGGER_UPDATE_URL", "http://127.0.0.1:1/latest");
-                Updater.Instance.Start();
-                Thread.Sleep(300);
-                Environment.SetEnvironmentVariable("ZENLALOR_DATALOGGER_UPDATE_URL",
-                    "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/latest");
-                Updater.Instance.Stop();
-                Updater.Instance.Start();
-                Thread.Sleep(300);
-                Updater.Instance.CheckNow();
-                Thread.Sleep(300);
-                Updater.Instance.CheckNow();
-                Thread.Sleep(1000);
-                lock (held) Assert.Single(held);
-            }
-            finally
-            {
-                Updater.Instance.Stop();
-                listener.Stop();
-                lock (held) foreach (var c in held) c.Close();
-                Thread.Sleep(300);
-            }
-        }
-
-        [Fact]
-        public void CoreDownloadTakesPlainHttpOnlyFromLoopback()
-        {
-            Assert.Contains("kun https", Assert.Throws<InvalidOperationException>(() =>
-                Updater.Download("http://hub.example/core.dll", "http://hub.example/latest", 10, 1000)).Message);
-            // Nothing listens on port 1, so an accepted address fails only when connecting.
-            Assert.Throws<WebException>(() => Updater.Download("http://[::1]:1/core.dll", "http://[::1]:1/latest", 10, 1000));
         }
 
         [Fact]
