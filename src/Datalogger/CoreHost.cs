@@ -28,7 +28,7 @@ namespace ZenlaLor.Datalogger
                 "Datalogger");
         }
 
-        public static string CoreDir { get { return Path.Combine(DataDir, "app-core"); } }
+        public static string CoreDir { get { return Path.Combine(DataDir, LoaderInfo.CoreDirName); } }
         static string CurrentJsonPath { get { return Path.Combine(CoreDir, "current.json"); } }
 
         public static string PathFor(string version)
@@ -547,12 +547,12 @@ namespace ZenlaLor.Datalogger
         {
             // SetHost failing is only logged. Start is still attempted.
             if (_mSetHost != null)
-                try { _mSetHost.Invoke(_core, new object[] { "Brinotra Visor" }); }
+                try { _mSetHost.Invoke(_core, new object[] { LoaderInfo.HostName }); }
                 catch (Exception ex) { LoaderLog.Warn("SetHost fejlede: " + ex.Message); }
             Action<int, string> logFn = LoaderLog.FromCore;
             // DataDir and the fixed host version are what the core receives on every start,
             // including restarts after Stop.
-            _mStart.Invoke(_core, new object[] { DataDir, "1.7.0", logFn });
+            _mStart.Invoke(_core, new object[] { DataDir, LoaderInfo.Version, logFn });
         }
 
         // Kalder uden for _lock.

@@ -6,10 +6,6 @@ namespace ZenlaLor.Datalogger {
     // Fælles konstanter for programmet.
     internal static class LoaderInfo {
         public const string Version  = "1.7.0";
-        /// <summary>
-        /// Protocol and HostName are not used in these files; no value here is derived from
-        /// another.
-        /// </summary>
         public const int    Protocol = 3;
         public const string Product  = "Brinotra Visor";   // vises brugeren
         public const string HostName = "Brinotra Visor";

@@ -122,7 +122,7 @@ namespace ZenlaLor.Datalogger
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.Method = "GET";
             req.Accept = "application/json";
-            req.UserAgent = "ZenlaLor-Visor-App/1.7.0";
+            req.UserAgent = LoaderInfo.Agent + "/" + LoaderInfo.Version;
             req.Timeout = timeoutMs;
             req.ReadWriteTimeout = timeoutMs;
             using (var resp = (HttpWebResponse)req.GetResponse())
@@ -155,7 +155,7 @@ namespace ZenlaLor.Datalogger
         {
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.Method = "GET";
-            req.UserAgent = "ZenlaLor-Visor-App/1.7.0";
+            req.UserAgent = LoaderInfo.Agent + "/" + LoaderInfo.Version;
             req.Timeout = timeoutMs;
             req.ReadWriteTimeout = timeoutMs;
             using (var resp = (HttpWebResponse)req.GetResponse())
@@ -223,9 +223,9 @@ namespace ZenlaLor.Datalogger
                               + "Opdateringen ignoreres.");
                 return "Opdateringen er afvist: signaturen passer ikke";
             }
-            // 3 is the loader protocol this build reports through AppServices; newer cores need a
-            // new program.
-            if (m.MinLoader > 3)
+            // LoaderInfo.Protocol is the loader protocol this build reports through AppServices;
+            // newer cores need a new program.
+            if (m.MinLoader > LoaderInfo.Protocol)
                 return "Version " + m.Version + " kræver en nyere Brinotra Visor. Hent installationen igen fra portal.example";
 
             var st = CoreHost.ReadState();

@@ -10,9 +10,9 @@ namespace ZenlaLor.Visor.App
         {
             switch (name ?? "")
             {
-                case "loader_version": return "1.7.0";
+                case "loader_version": return LoaderInfo.Version;
                 // Must match the MinLoader limit Updater compares against.
-                case "loader_protocol": return 3.ToString(CultureInfo.InvariantCulture);
+                case "loader_protocol": return LoaderInfo.Protocol.ToString(CultureInfo.InvariantCulture);
                 // A pending program setup takes precedence over the core status.
                 case "update_status": return AppUpdater.Instance.PendingText ?? Updater.Instance.StatusText;
                 case "check_update":

@@ -101,7 +101,7 @@ namespace ZenlaLor.Visor.App
             bool stale;
             // The program's own version is passed, and the core's bad list applies to program
             // versions too.
-            string why = Decide(m, "1.7.0",
+            string why = Decide(m, LoaderInfo.Version,
                 CoreHost.ReadState().Bad, publicKeyXml, out name, out stale);
             if (why != null)
             {

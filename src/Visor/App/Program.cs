@@ -39,7 +39,7 @@ namespace ZenlaLor.Visor.App
             // After an update a failed start returns 1 so the failure is visible; an ordinary
             // second start returns 0.
             if (!TakeMutex(tray, afterUpdate)) return afterUpdate ? 1 : 0;
-            LoaderLog.Info("Brinotra Visor 1.7.0 starter" + (args.Length > 0 ? " (" + string.Join(" ", args) + ")" : "") + " fra " + ExePath);
+            LoaderLog.Info("Brinotra Visor " + LoaderInfo.Version + " starter" + (args.Length > 0 ? " (" + string.Join(" ", args) + ")" : "") + " fra " + ExePath);
             int code = 0;
             try
             {
