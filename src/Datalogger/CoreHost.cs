@@ -67,7 +67,7 @@ namespace ZenlaLor.Datalogger
             // Checked before the signature, so a validly signed manifest for another version
             // cannot vouch for this file.
             if (m.Version != version) { why = "manifestet er for version " + (m.Version ?? "?"); return false; }
-            if (!ManifestSignature.Verify(m, "<RSAKeyValue><Modulus>zOpGyfUY9UvT74Z7XvRn4rDoaiblLYtCVfwkozEQEYfbYssj965bL9sKY5YJgWQ84f2u0LcU+pAOiOns4+tEfqPKUizym7tg7y1pT3vi9TNqvjucOUxkkg7Z3ZMnRdI5x99IWiPni/SVqd3SzbAd6qE+BQBGJMcMHSZTiqjCfBtVJcXjHH9XSmS+b2Kf8F2MmctGfaY3MeXlxyEFw19IWa+LjJ/ld7nF/CG8ZhU0w8DPtEkd2mowmgjpwlJd2abWKcJR4p+z8teHjR62kExYgm9fGtjRGiBRmsAzP9kyMKzCoZSvFArT108rqNBZrpPw0QvVw/n03mYGcY/1M5prkeXpimtW7YthIlgd4fqIcJGW9F6OJMGP9R79BP6mJNACD0aBfhqQsAmuZNZ9fqPyTmLfd61HfxkQH4mUsUdDQJHsiu1U5E0MGjTDAqo7nJMMHWROAT+IycYWit5Thr12kwqN3vvlGyB7holnJZktnphmPhJguh9Z314Yc2cAJsKB</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>"))
+            if (!ManifestSignature.Verify(m, UpdatePublicKey.Xml))
             {
                 why = "manifestets signatur passer ikke";
                 return false;
