@@ -235,7 +235,7 @@ namespace ZenlaLor.Visor.App {
 
         private void Activate(string step) {
             if (step == null || _exiting || _settings != null || Editing) return;
-            if (step == "setup") {
+            if (step == AppUpdater.StepSetup) {
                 LoaderLog.Info("Programmet lukker og installerer den nye version");
                 // Setup'en startes først når programmet er stoppet og mutex'en frigivet.
                 Exit(InstallSetup);
@@ -254,10 +254,10 @@ namespace ZenlaLor.Visor.App {
                     // Marked before starting, so a setup that fails is not picked up again as new
                     // after the next start.
                     AppUpdater.Instance.MarkTried(path);
-                    Process.Start(new System.Diagnostics.ProcessStartInfo(path, "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /SP-") {
+                    Process.Start(new ProcessStartInfo(path, AppUpdater.SetupArgs) {
                         UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(path)
                     }).Dispose();
-                    LoaderLog.Info("Setup'en er startet: " + path + " /VERYSILENT /SUPPRESSMSGBOXES /NORESTART /SP-");
+                    LoaderLog.Info("Setup'en er startet: " + path + " " + AppUpdater.SetupArgs);
                     return;
                 } catch (Exception e) {
                     LoaderLog.Error("Setup'en kunne ikke startes: " + e.Message);
@@ -269,7 +269,7 @@ namespace ZenlaLor.Visor.App {
         // Programmet starter sig selv igen med opdateringsflaget.
         private static bool Relaunch() {
             try {
-                Process.Start(new System.Diagnostics.ProcessStartInfo(Program.ExePath, "--after-update") {
+                Process.Start(new ProcessStartInfo(Program.ExePath, "--after-update") {
                     UseShellExecute = false
                 }).Dispose();
                 return true;
