@@ -105,8 +105,8 @@ namespace ZenlaLor.Datalogger
                 st.Tries = (int)MiniJson.Long(o, "tries", 0);
                 object b;
                 // Only the list form of "bad" is read. Unsafe and duplicate entries are dropped.
-                if (o.TryGetValue("bad", out b) && b is System.Collections.Generic.List<object>)
-                    foreach (var v in (System.Collections.Generic.List<object>)b)
+                if (o.TryGetValue("bad", out b) && b is List<object>)
+                    foreach (var v in (List<object>)b)
                     {
                         var s = Safe(v as string);
                         if (s != null && !st.Bad.Contains(s)) st.Bad.Add(s);
@@ -121,11 +121,11 @@ namespace ZenlaLor.Datalogger
             try
             {
                 Directory.CreateDirectory(CoreDir);
-                var o = new System.Collections.Generic.Dictionary<string, object>();
+                var o = new Dictionary<string, object>();
                 o["version"] = st.Current;
                 o["previous"] = st.Previous;
                 o["staged"] = st.Staged;
-                o["bad"] = new System.Collections.Generic.List<object>(st.Bad.ToArray());
+                o["bad"] = new List<object>(st.Bad);
                 o["trying"] = st.Trying;
                 o["tries"] = (long)st.Tries;
                 // The new file is written beside current.json and then swapped in, so a crash
@@ -371,7 +371,7 @@ namespace ZenlaLor.Datalogger
         public static bool IsSafeName(string n)
         {
             // A name is limited to MaxCoreProperties characters, which is 64.
-            if (string.IsNullOrEmpty(n) || n.Length > MaxCoreProperties + 0) return false;
+            if (string.IsNullOrEmpty(n) || n.Length > MaxCoreProperties) return false;
             if (n[0] == '.' || n[n.Length - 1] == '.') return false;
             foreach (var c in n)
                 if (!((c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9')
@@ -514,34 +514,34 @@ namespace ZenlaLor.Datalogger
 
         public bool HasInCar { get { lock (_lock) return _core != null && _mGetInbox != null; } }
         public bool HasMarks { get { lock (_lock) return _core != null && _mGetMarks != null; } }
-        public List<System.Collections.Generic.Dictionary<string, string>> GetMarks()
+        public List<Dictionary<string, string>> GetMarks()
         {
             object core; MethodInfo m;
             lock (_lock) { core = _core; m = _mGetMarks; }
             if (core != null && m != null)
             {
-                try { var v = m.Invoke(core, null) as List<System.Collections.Generic.Dictionary<string, string>>; if (v != null) return v; }
+                try { var v = m.Invoke(core, null) as List<Dictionary<string, string>>; if (v != null) return v; }
                 catch (Exception ex) { LoaderLog.Warn("GetMarks fejlede: " + ex.Message); }
             }
-            return new List<System.Collections.Generic.Dictionary<string, string>>();
+            return new List<Dictionary<string, string>>();
         }
         public bool HasBriefing { get { lock (_lock) return _core != null && _mGetBriefing != null && _mGetDebrief != null; } }
         /// <summary>
         /// The method is passed in from outside the lock, while the core is read under it. A
         /// missing or failing call yields a dictionary holding only present = "0".
         /// </summary>
-        System.Collections.Generic.Dictionary<string, string> CallDict(MethodInfo m, string what)
+        Dictionary<string, string> CallDict(MethodInfo m, string what)
         {
             object core; lock (_lock) core = _core;
             if (core != null && m != null)
             {
-                try { var v = m.Invoke(core, null) as System.Collections.Generic.Dictionary<string, string>; if (v != null) return v; }
+                try { var v = m.Invoke(core, null) as Dictionary<string, string>; if (v != null) return v; }
                 catch (Exception ex) { LoaderLog.Warn(what + " fejlede: " + ex.Message); }
             }
-            var d = new System.Collections.Generic.Dictionary<string, string>(); d["present"] = "0"; return d;
+            var d = new Dictionary<string, string>(); d["present"] = "0"; return d;
         }
-        public System.Collections.Generic.Dictionary<string, string> GetBriefing() { return CallDict(_mGetBriefing, "GetBriefing"); }
-        public System.Collections.Generic.Dictionary<string, string> GetDebrief() { return CallDict(_mGetDebrief, "GetDebrief"); }
+        public Dictionary<string, string> GetBriefing() { return CallDict(_mGetBriefing, "GetBriefing"); }
+        public Dictionary<string, string> GetDebrief() { return CallDict(_mGetDebrief, "GetDebrief"); }
 
         void InvokeStart()
         {

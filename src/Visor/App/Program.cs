@@ -34,7 +34,7 @@ namespace ZenlaLor.Visor.App
             // Logged only; the runtime still ends the process when IsTerminating is set.
             AppDomain.CurrentDomain.UnhandledException += delegate(object s, UnhandledExceptionEventArgs e) { LoaderLog.Error("Uventet fejl" + (e.IsTerminating ? " (programmet stopper)" : "") + ": " + e.ExceptionObject); };
             System.Windows.Forms.Application.SetUnhandledExceptionMode(System.Windows.Forms.UnhandledExceptionMode.CatchException);
-            System.Windows.Forms.Application.ThreadException += delegate(object s, System.Threading.ThreadExceptionEventArgs e) { LoaderLog.Error("Uventet fejl i ikonet: " + e.Exception); };
+            System.Windows.Forms.Application.ThreadException += delegate(object s, ThreadExceptionEventArgs e) { LoaderLog.Error("Uventet fejl i ikonet: " + e.Exception); };
             System.Windows.Forms.Application.EnableVisualStyles();
             // After an update a failed start returns 1 so the failure is visible; an ordinary
             // second start returns 0.

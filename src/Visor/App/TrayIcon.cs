@@ -194,7 +194,7 @@ namespace ZenlaLor.Visor.App {
         public void SetIcon(byte[] png) {
             // The system small-icon width, held between 16 and 64 pixels.
             int size = Math.Max(16, Math.Min(64,
-                System.Windows.Forms.SystemInformation.SmallIconSize.Width));
+                SystemInformation.SmallIconSize.Width));
             using (Bitmap mark = LoadMark(png))
             using (Bitmap frame = Compose(mark, size)) {
                 // GetHicon creates a native handle that Icon.FromHandle does not own, so the
