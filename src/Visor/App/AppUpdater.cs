@@ -11,7 +11,7 @@ using ZenlaLor.Datalogger.Shared;
 namespace ZenlaLor.Visor.App
 {
     // Opdaterer selve Visor-programmet: en signeret setup hentes til app-update\ og installeres
-    // senere, når iRacing ikke kører. Kernen i cores\ opdateres af Updater.
+    // senere, når iRacing ikke kører. Kernen i app-core\ opdateres af Updater.
     internal sealed class AppUpdater
     {
         public static readonly AppUpdater Instance = new AppUpdater();

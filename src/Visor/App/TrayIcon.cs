@@ -213,8 +213,8 @@ namespace ZenlaLor.Visor.App {
             }
         }
 
-        // PNG'en opløses i sin egen kopi og den strømme lægges med det samme: et Bitmap
-        // holder strømmen a pen indtil det kasseres.
+        // PNG'en læses ind i sin egen kopi, og strømmen lukkes med det samme: et Bitmap
+        // holder strømmen åben, indtil det kasseres.
         private static Bitmap LoadMark(byte[] png) {
             if (png != null) {
                 try {
@@ -230,9 +230,9 @@ namespace ZenlaLor.Visor.App {
 
         // Afrundet firkant med mærket indenfor en margen.
         private static Bitmap Compose(Bitmap mark, int size) {
-            var canvasMap = new Bitmap(size, size, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            using (Graphics g = Graphics.FromImage(canvasMap))
-            using (var mist = new SolidBrush(Color.FromArgb(255, 16, 17, 18)))
+            var canvas = new Bitmap(size, size, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            using (Graphics g = Graphics.FromImage(canvas))
+            using (var background = new SolidBrush(Color.FromArgb(255, 16, 17, 18)))
             using (var mask = new System.Drawing.Drawing2D.GraphicsPath()) {
                 g.Clear(Color.Transparent);
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
@@ -247,14 +247,14 @@ namespace ZenlaLor.Visor.App {
                 mask.AddArc(max - d, max - d, d, d, 0, 90);
                 mask.AddArc(0, max - d, d, d, 90, 90);
                 mask.CloseFigure();
-                g.FillPath(mist, mask);
+                g.FillPath(background, mask);
 
                 // The margin is a tenth of the side, at least 1 px; at 32 px the mark fills 26×26
                 // starting at (3,3).
                 int u = Math.Max(1, size / 10);
                 g.DrawImage(mark, new Rectangle(u, u, size - 2 * u, size - 2 * u));
             }
-            return canvasMap;
+            return canvas;
         }
 
         public void Dispose() {
