@@ -66,7 +66,7 @@ namespace ZenlaLor.Visor.Tests
     public sealed class TestServer : IDisposable
     {
         readonly HttpListener _listener = new HttpListener();
-        readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
+        readonly Dictionary<string, byte[]> _files = new Dictionary<string, byte[]>();
         public readonly string Root;
 
         public TestServer()
@@ -88,14 +88,14 @@ namespace ZenlaLor.Visor.Tests
                 HttpListenerContext c;
                 try { c = _listener.GetContext(); } catch (Exception) { return; }
                 byte[] body;
-                lock (Files) Files.TryGetValue(c.Request.Url.AbsolutePath, out body);
+                lock (_files) _files.TryGetValue(c.Request.Url.AbsolutePath, out body);
                 c.Response.StatusCode = body == null ? 404 : 200;
                 if (body != null) c.Response.OutputStream.Write(body, 0, body.Length);
                 c.Response.Close();
             }
         }
 
-        public void Put(string path, byte[] body) { lock (Files) Files[path] = body; }
+        public void Put(string path, byte[] body) { lock (_files) _files[path] = body; }
 
         public void Dispose() { _listener.Close(); }
     }
