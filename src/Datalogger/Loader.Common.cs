@@ -1,7 +1,3 @@
-using System;
-using ZenlaLor.Datalogger;
-using ZenlaLor.Datalogger.Shared;
-
 namespace ZenlaLor.Datalogger {
     // Fælles konstanter for programmet.
     internal static class LoaderInfo {
